@@ -1,0 +1,11 @@
+using System;
+
+namespace MassNetzTank.Models
+{
+    public class ErrorViewModel
+    {
+        public string RequestId { get; set; }
+
+        public bool ShowRequestId => !String.IsNullOrEmpty(RequestId);
+    }
+}
