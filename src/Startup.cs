@@ -30,8 +30,8 @@ namespace MassNetzTank
                 options.MinimumSameSitePolicy = SameSiteMode.None;
             });
 
-            services.AddMvc().SetCompatibilityVersion(Microsoft.AspNetCore.Mvc.CompatibilityVersion.Version_2_2);
-            services.AddSignalR();
+            services.AddMvc(options => options.EnableEndpointRouting = false).SetCompatibilityVersion(Microsoft.AspNetCore.Mvc.CompatibilityVersion.Version_2_2);
+            services.AddSignalR().AddJsonProtocol(options => options.PayloadSerializerOptions.IncludeFields = true);
             services.AddHostedService<GameRunnerService>();
         }
 
@@ -49,7 +49,8 @@ namespace MassNetzTank
 
             app.UseStaticFiles();
             app.UseCookiePolicy();
-            app.UseSignalR(routes =>
+            app.UseRouting();
+            app.UseEndpoints(routes =>
             {
                 routes.MapHub<GameHub>("/game");
             });

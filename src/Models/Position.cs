@@ -104,7 +104,8 @@ namespace MassNetzTank.Models
 
         public void Leave(string connectionId)
         {
-            Players.TryRemove(connectionId, out _);
+            if (Players.TryRemove(connectionId, out var player))
+                player.Player.Highscore = Math.Max(player.Player.Highscore, player.Score);
         }
 
         private Position GetBestPosition()
