@@ -53,9 +53,11 @@ namespace MassNetzTank.Models
 
         public IEnumerable<(string, JoinGameResponse)> NewPlayers()
         {
-            if (JoinGame.TryDequeue(out var connectionId))
+            while (JoinGame.TryDequeue(out var connectionId))
             {
                 var player = Players.ByConnectionId(connectionId);
+                if (player == null)
+                    continue;
 
                 var ingamePlayer = Session.Join(player);
 
@@ -144,7 +146,7 @@ namespace MassNetzTank.Models
         {
             return cell.bullets.Any(cb =>
             {
-                if (Distance(cb.Position, player.Position) < Sqr(0.45))
+                if (cb.Player != player && Distance(cb.Position, player.Position) < Sqr(0.45))
                 {
                     var killer = cb.Player;
                     _killed.Add(player);
@@ -161,9 +163,9 @@ namespace MassNetzTank.Models
         {
             foreach (var (connectionId, player) in Session.Players)
             {
-                // test player cell
-                var x = (int) player.Position.X;
-                var y = (int) player.Position.Y;
+                // test the four cells that a bullet within reach of the player can lie in
+                var x = (int) (player.Position.X - 0.5);
+                var y = (int) (player.Position.Y - 0.5);
                 var dead = CellPlayerCollision(x, y, player) ||
                            CellPlayerCollision(x + 1, y, player) ||
                            CellPlayerCollision(x, y + 1, player) ||

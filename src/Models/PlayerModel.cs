@@ -41,7 +41,7 @@ namespace MassNetzTank.Models
 
         public PlayerModel ByConnectionId(string connectionId)
         {
-            return _connected[connectionId];
+            return _connected.TryGetValue(connectionId, out var player) ? player : null;
         }
 
         private static string ClearNickname(string name)

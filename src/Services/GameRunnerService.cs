@@ -22,9 +22,9 @@ namespace MassNetzTank.Services
 
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
-            try
+            while (!stoppingToken.IsCancellationRequested)
             {
-                while (!stoppingToken.IsCancellationRequested)
+                try
                 {
                     foreach (var (connectionId, message) in Game.NewPlayers())
                         await _hub.Clients.Client(connectionId).SendAsync("JoinGameResponse", message);
@@ -40,13 +40,13 @@ namespace MassNetzTank.Services
                         else
                             await _hub.Clients.Client(message.ConnectionId).SendAsync("PlayerUpdate", message.Message);
                     }
-
-                    await Task.Delay(TimeSpan.FromMilliseconds(50));
                 }
-            }
-            catch (Exception ex)
-            {
-                Console.Write(ex);
+                catch (Exception ex)
+                {
+                    Console.Write(ex);
+                }
+
+                await Task.Delay(TimeSpan.FromMilliseconds(50));
             }
         }
     }

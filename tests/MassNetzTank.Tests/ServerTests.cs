@@ -17,7 +17,7 @@ namespace MassNetzTank.Tests
     {
         private static readonly Position Nowhere = new Position(0.5, 0.5);
         private static readonly Position ShooterSpot = new Position(1.5, 1.5);
-        private static readonly Position TargetSpot = new Position(3.5, 1.5);
+        private static readonly Position TargetSpot = new Position(3.2, 1.2);
 
         private readonly WebApplicationFactory<Program> _factory;
 
@@ -76,6 +76,10 @@ namespace MassNetzTank.Tests
             Assert.Equal(0.5, joined.Position.X % 1);
             Assert.Equal(0.5, joined.Position.Y % 1);
             Assert.Equal(' ', joined.Map[(int) joined.Position.Y][(int) joined.Position.X]);
+
+            var game = new Game();
+            game.JoinGame.Enqueue("unregistered");
+            Assert.Empty(game.NewPlayers());
         }
 
         [Fact]
@@ -88,6 +92,7 @@ namespace MassNetzTank.Tests
             var spawn = await Join(mover);
             await Join(watcher);
 
+            await mover.InvokeAsync("PlayerMove", new PlayerMove { Position = spawn.Position });
             await Move(mover, spawn.Position, 1.25, Nowhere);
             var update = await Update(watcher, u => u.OtherPlayers.Any(p => p.BaseDirection == 1.25));
             var seen = update.OtherPlayers.Single(p => p.BaseDirection == 1.25);
@@ -108,13 +113,15 @@ namespace MassNetzTank.Tests
             await Join(shooter);
             await Join(target);
 
-            var death = await Kill(shooter, target);
+            var death = await Kill(shooter, target, 0.3, 0);
             Assert.Equal("Sharpshooter", death.KillerNickname);
             var update = await Update(shooter, u => !Lists(u, TargetSpot));
             Assert.Equal(1, update.Score);
 
             var back = await Join(target);
             await Update(shooter, u => Lists(u, back.Position));
+            await Kill(shooter, target, -0.25, -0.25);
+            Assert.Equal(2, (await Update(shooter, u => !Lists(u, TargetSpot))).Score);
         }
 
         [Fact]
@@ -126,7 +133,7 @@ namespace MassNetzTank.Tests
             var shooterUuid = (await Register(shooter, null, "Sharpshooter")).Uuid;
             await Join(shooter);
             await Join(target);
-            await Kill(shooter, target);
+            await Kill(shooter, target, 0.3, 0);
 
             await shooter.DisposeAsync();
             await Join(target);
@@ -214,13 +221,13 @@ namespace MassNetzTank.Tests
             return update.OtherPlayers.Any(p => p.Position.Equals(position));
         }
 
-        // The target stands on TargetSpot and the shooter's bullet lands 0.3 beside it;
+        // The target stands on TargetSpot and the shooter's bullet lands dx, dy from it, another beside the shooter;
         // the shooter then takes its bullets back, so that a later spawn there is safe.
-        private static async Task<PlayerDeath> Kill(HubConnection shooter, HubConnection target)
+        private static async Task<PlayerDeath> Kill(HubConnection shooter, HubConnection target, double dx, double dy)
         {
             var death = Next<PlayerDeath>(target, "PlayerDeath");
             await Move(target, TargetSpot, 0);
-            await Move(shooter, ShooterSpot, 0, new Position(TargetSpot.X + 0.3, TargetSpot.Y));
+            await Move(shooter, ShooterSpot, 0, new Position(TargetSpot.X + dx, TargetSpot.Y + dy), new Position(ShooterSpot.X + 0.3, ShooterSpot.Y));
             var killed = await death;
             await Move(shooter, ShooterSpot, 0);
             return killed;
