@@ -146,7 +146,7 @@ namespace MassNetzTank.Models
         {
             return cell.bullets.Any(cb =>
             {
-                if (cb.Player != player && Distance(cb.Position, player.Position) < Sqr(0.45))
+                if (cb.Player != player && SquaredDistance(cb.Position, player.Position) < Sqr(0.45))
                 {
                     var killer = cb.Player;
                     _killed.Add(player);
@@ -257,7 +257,7 @@ namespace MassNetzTank.Models
 
         private static double Sqr(double d) => d * d;
 
-        private static double Distance(Position a, Position b)
+        private static double SquaredDistance(Position a, Position b)
         {
             return Sqr(a.X - b.X) + Sqr(a.Y - b.Y);
         }
